@@ -78,7 +78,7 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T>
     {
         internal ConfigEntry(T value) { Value = value; }
-        public T Value { get; set; }
+        public T Value { get; }
     }
 }
 
